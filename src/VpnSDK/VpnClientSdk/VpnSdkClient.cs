@@ -198,7 +198,7 @@ namespace VpnClientSdk
                 _allowOnlyVpnConnectivity = value;
                 if (GetCurrentUser() != null)
                 {
-                    _networkConnection.SetBlockLanTraffic(value);
+                    _networkConnection?.SetBlockLanTraffic(value);
                 }
             }
         }
@@ -212,7 +212,7 @@ namespace VpnClientSdk
                 _allowLanTraffic = value;
                 if (GetCurrentUser() != null)
                 {
-                    _networkConnection.SetAllowLanTraffic(value);
+                    _networkConnection?.SetAllowLanTraffic(value);
                 }
             }
         }
@@ -303,8 +303,12 @@ namespace VpnClientSdk
 
             return Observable.Create<ConnectionStatus>(observer =>
             {
-                _connectionDisposable = _vpnConnectionService.Connect(serverToConnect, _cancellationToken, GetCurrentUser())
+                var connectionStatusStream = _vpnConnectionService.Connect(serverToConnect, _cancellationToken, GetCurrentUser())
                     .DistinctUntilChanged()
+                    .Replay();
+                SetConnectionStatusStream(connectionStatusStream);
+                var connection = connectionStatusStream.Connect();
+                _connectionDisposable = connectionStatusStream
                     .Finally(() =>
                     {
                         _isConnecting = false;
@@ -345,6 +349,7 @@ namespace VpnClientSdk
                             observer.OnCompleted();
                         }
                     );
+                _connectionDisposable = new System.Reactive.Disposables.CompositeDisposable(_connectionDisposable, connection);
 
                 return System.Reactive.Disposables.Disposable.Empty;
             });

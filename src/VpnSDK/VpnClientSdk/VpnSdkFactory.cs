@@ -1,0 +1,9 @@
+using VpnSDK.Public.Interfaces;
+
+namespace VpnClientSdk
+{
+    public static class VpnSdkFactory
+    {
+        public static ISDK Create(IVpnBackend backend) => new VpnSdkClient(backend);
+    }
+}
