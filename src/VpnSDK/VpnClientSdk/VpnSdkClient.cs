@@ -293,7 +293,7 @@ namespace VpnClientSdk
 
             if (_isConnecting)
             {
-                return null;
+                return Observable.Throw<ConnectionStatus>(new VpnSDKConnectionException("A connection is already in progress"));
             }
             _isConnecting = true;
             _cancellationToken = new CancellationTokenSource();
