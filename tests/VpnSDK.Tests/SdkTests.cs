@@ -26,7 +26,7 @@ public class SdkTests
         TapDeviceName = "tap0901",
         OpenVpnDirectory = Path.Combine(Stubs, "openvpn"),
         OpenVpnExecutableFileName = "openvpn",
-        OpenVpnConfigDirectory = "openvpn-config",
+        OpenVpnConfigDirectory = "openvpn config", // a blank in the path, as under "Program Files"
         OpenVpnConfigFileName = "client.ovpn",
         OpenVpnCertificateFileName = "ca.crt"
     };
@@ -139,7 +139,7 @@ public class SdkTests
         Assert.Equal([Connecting, Connected], await Connect(sdk, City(sdk, "Frankfurt"), OpenVPN));
         Assert.Equal([Connecting, Connected], await sdk.GetConnectionStatusStream().Take(2).ToList());
         Assert.Equal("Frankfurt", (await position).City);
-        Assert.Contains("scramble obfuscate de-fra-scramble-key", File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "openvpn-config", "client.ovpn")));
+        Assert.Contains("scramble obfuscate de-fra-scramble-key", File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "openvpn config", "client.ovpn")));
         Assert.Contains("Initialization Sequence Completed", File.ReadAllText(backend.LogFile));
         var firewall = await Firewall();
         Assert.Equal(("Connected", "ovpn-scramble.de-fra.vpn.test"), ((string)firewall["status"], (string)firewall["hostname"]));
@@ -168,6 +168,7 @@ public class SdkTests
         var sdk = await SignIn();
         var statuses = sdk.Connect(City(sdk, "Berlin"), new Configuration(OpenVPN)).ToList().ToTask();
         await sdk.GetConnectionStatusStream().FirstAsync();
+        await Assert.ThrowsAsync<VpnSDKConnectionException>(() => sdk.Connect(City(sdk, "Berlin"), new Configuration(OpenVPN)).ToTask());
         sdk.CancelConnectionProcess();
         Assert.Equal([Connecting, Cancelled], await statuses);
         Assert.True(await OpenVpnEnded());

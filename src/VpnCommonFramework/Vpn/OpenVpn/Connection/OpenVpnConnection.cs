@@ -20,8 +20,8 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Connection
                 "client",
                 "dev tun",
                 $"remote {server.Hostname}",
-                $"auth-user-pass {_credentialsFile}",
-                $"ca {Path.Combine(directory, configuration.CertificateFileName)}",
+                $"auth-user-pass {Quote(_credentialsFile)}",
+                $"ca {Quote(Path.Combine(directory, configuration.CertificateFileName))}",
                 $"comp-lzo {configuration.CompLzo.ToString().ToLower()}",
                 configuration.ScrambleMode is { } mode ? $"scramble {mode.ToString().ToLower()} {server.PresharedKey}" : ""
             ]);
@@ -38,6 +38,9 @@ namespace VpnCommonFramework.Vpn.OpenVpn.Connection
             Report(VpnConnectionStatus.Connected, progress);
             _ = WatchAsync();
         }
+
+        // OpenVPN splits its parameters at blanks and reads a backslash as an escape
+        private static string Quote(string path) => $"\"{path.Replace(@"\", @"\\").Replace("\"", "\\\"")}\"";
 
         // Once connected, the program ending by itself is an error
         private async Task WatchAsync()
