@@ -21,7 +21,6 @@ using VpnSDK.Public.Exceptions;
 using VpnSDK.Public.Interfaces;
 using VpnSDK.Public.Messages;
 using VpnConnectivity;
-using cyDSiMJBQCsPrVGu5cb;
 
 namespace VpnClientSdk
 {
@@ -76,7 +75,7 @@ namespace VpnClientSdk
         internal VpnSdkClient(IVpnBackend config)
         {
             // logger 
-            logger = LogManager.GetLogger(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(0));
+            logger = LogManager.GetLogger(StringTable.Get(0));
             
             // config
             _config = config;
@@ -85,8 +84,8 @@ namespace VpnClientSdk
             InitLogger(_config.GetLoggerFilePath());
             
             // SDK Version
-            logger.Info(string.Format(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(28), Assembly.GetExecutingAssembly().GetName().Version));
-            logger.Info(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(88));
+            logger.Info(string.Format(StringTable.Get(28), Assembly.GetExecutingAssembly().GetName().Version));
+            logger.Info(StringTable.Get(88));
 
             _webVpnService = ApiClientFactory.LoadConfiguration(LogManager.Configuration, config);
 
@@ -96,7 +95,7 @@ namespace VpnClientSdk
             }
             catch (Exception exception)
             {
-                logger.Error(exception, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(150));
+                logger.Error(exception, StringTable.Get(150));
             }
 
             // VPN connection configuration
@@ -104,7 +103,7 @@ namespace VpnClientSdk
 
             // Location list management
             // ------
-            logger.Info(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(222));
+            logger.Info(StringTable.Get(222));
             RegionsList = _webVpnService.RegionsList();
             SetLocations(_webVpnService.SourceListOfLocations());
             // async init location list
@@ -123,7 +122,7 @@ namespace VpnClientSdk
                 .RefCount();
             
             // Init API done
-            logger.Info(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(288));
+            logger.Info(StringTable.Get(288));
         }
 
 
@@ -234,23 +233,23 @@ namespace VpnClientSdk
                         }
                         catch (Exception e)
                         {
-                            logger.Warn(e, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1492));
+                            logger.Warn(e, StringTable.Get(1492));
                         }
                     }
 
                     SetCurrentUser(await _webVpnService.AuthenticateWithPassword(username, password));
                     observer.OnNext(AuthenticationStatus.Authenticated);
-                    logger.Info(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1596));
+                    logger.Info(StringTable.Get(1596));
                     observer.OnCompleted();
                 }
                 catch (Exception e)
                 {
                     if (e is ApiNoContentException || e is ApiInvalidResponseException)
                     {
-                        observer.OnError(new VpnSDKAPIException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1656), e));
+                        observer.OnError(new VpnSDKAPIException(StringTable.Get(1656), e));
                     }
-                    logger.Error(e, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1734));
-                    observer.OnError(new VpnSDKAuthenticationException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1822), e));
+                    logger.Error(e, StringTable.Get(1734));
+                    observer.OnError(new VpnSDKAuthenticationException(StringTable.Get(1822), e));
                 }
                 return System.Reactive.Disposables.Disposable.Empty;
             });
@@ -270,7 +269,7 @@ namespace VpnClientSdk
                 }
                 _networkConnection?.SignOut();
 
-                logger.Info(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1252));
+                logger.Info(StringTable.Get(1252));
                 observer.OnCompleted();
                 return System.Reactive.Disposables.Disposable.Empty;
             });
@@ -280,15 +279,15 @@ namespace VpnClientSdk
         {
             if (!GetAvailableVpnTypes().ContainsKey(config.ConnectionType) || !GetAvailableVpnTypes()[config.ConnectionType])
             {
-                throw new VpnSDKUnsupportedProtocolException(string.Format(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(336), config.ConnectionType));
+                throw new VpnSDKUnsupportedProtocolException(string.Format(StringTable.Get(336), config.ConnectionType));
             }
 
             var serverToConnect = _webVpnService.ServerToConnect(location, config);
 
             if (serverToConnect == null)
             {
-                logger.Fatal(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(382));
-                return Observable.Throw<ConnectionStatus>(new VpnSDKNullLocationException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(382)));
+                logger.Fatal(StringTable.Get(382));
+                return Observable.Throw<ConnectionStatus>(new VpnSDKNullLocationException(StringTable.Get(382)));
             }
 
             if (_isConnecting)
@@ -339,7 +338,7 @@ namespace VpnClientSdk
                             }
                             else
                             {
-                                observer.OnError(new VpnSDKConnectionException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1860), exception));
+                                observer.OnError(new VpnSDKConnectionException(StringTable.Get(1860), exception));
                             }
                         },
                         () =>
@@ -450,8 +449,8 @@ namespace VpnClientSdk
             {
                 if (GetCurrentUser() == null)
                 {
-                    logger.Error(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1306));
-                    observer.OnNext(new RefreshLocationListMessage(RefreshLocationListStatus.Error, new VpnSDKNotAuthorizedException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1434))));
+                    logger.Error(StringTable.Get(1306));
+                    observer.OnNext(new RefreshLocationListMessage(RefreshLocationListStatus.Error, new VpnSDKNotAuthorizedException(StringTable.Get(1434))));
                 }
             
                 return Observable.Interval(TimeSpan.FromMinutes(20)).StartWith(0L)
@@ -465,13 +464,13 @@ namespace VpnClientSdk
                             }
                             catch (VpnSDKOAuthException e)
                             {
-                                logger.Error(e, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1900));
+                                logger.Error(e, StringTable.Get(1900));
                                 observer.OnNext(new RefreshLocationListMessage(RefreshLocationListStatus.Error, e));
                             }
                             catch (Exception e)
                             {
-                                logger.Error(e, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1900));
-                                observer.OnNext(new RefreshLocationListMessage(RefreshLocationListStatus.Error, new VpnSDKFetchLocationsException(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(2014), e)));
+                                logger.Error(e, StringTable.Get(1900));
+                                observer.OnNext(new RefreshLocationListMessage(RefreshLocationListStatus.Error, new VpnSDKFetchLocationsException(StringTable.Get(2014), e)));
                             }
                         }
                     );
@@ -486,7 +485,7 @@ namespace VpnClientSdk
             // ---
             var debuggerTarget = new DebuggerTarget
             {
-                Layout = V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(442)
+                Layout = StringTable.Get(442)
             };
 
             // File trace 
@@ -498,28 +497,28 @@ namespace VpnClientSdk
                     FileName = loggerFilePath,
                     LineEnding = LineEndingMode.CRLF,
                     ArchiveEvery = FileArchivePeriod.Day,
-                    Header = string.Format(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(648),
+                    Header = string.Format(StringTable.Get(648),
                         ((AssemblyTitleAttribute) Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)).Title),
                     MaxArchiveFiles = 2,
                     Layout = new JsonLayout
                     {
                         Attributes =
                         {
-                            new JsonAttribute(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(730), V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(752)),
-                            new JsonAttribute(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(846), V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(860)),
-                            new JsonAttribute(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(910), V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(930)),
-                            new JsonAttribute(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(982), V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1000)),
-                            new JsonAttribute(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1024), V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1046)),
+                            new JsonAttribute(StringTable.Get(730), StringTable.Get(752)),
+                            new JsonAttribute(StringTable.Get(846), StringTable.Get(860)),
+                            new JsonAttribute(StringTable.Get(910), StringTable.Get(930)),
+                            new JsonAttribute(StringTable.Get(982), StringTable.Get(1000)),
+                            new JsonAttribute(StringTable.Get(1024), StringTable.Get(1046)),
                         }
                     }
                 };
-                config.AddTarget(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1178), fileTarget);
-                config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1204));
+                config.AddTarget(StringTable.Get(1178), fileTarget);
+                config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget, StringTable.Get(1204));
             }
 
             // init debugger trace
-            config.AddTarget(V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1226), debuggerTarget);
-            config.AddRule(LogLevel.Debug, LogLevel.Fatal, debuggerTarget, V9IPSVJbEqpgwnAxeTs.s9gu895Q8c(1204));
+            config.AddTarget(StringTable.Get(1226), debuggerTarget);
+            config.AddRule(LogLevel.Debug, LogLevel.Fatal, debuggerTarget, StringTable.Get(1204));
 
             LogManager.Configuration = config;
         }

@@ -1,9 +1,9 @@
-namespace cyDSiMJBQCsPrVGu5cb
+namespace VpnClientSdk
 {
     // The SDK's string table: VpnSdkClient asks for each text by its number.
-    internal static class V9IPSVJbEqpgwnAxeTs
+    internal static class StringTable
     {
-        internal static string s9gu895Q8c(int id) => id switch
+        internal static string Get(int id) => id switch
         {
             0 => "VpnSDK",
             28 => "VpnSDK version {0}",
