@@ -38,7 +38,7 @@ namespace VpnClientSdk
 
         // Firewall
         // ------
-        private FirewallManager _networkConnection;
+        private FirewallManager _firewallManager;
 
         // Configuration
         // ------
@@ -46,7 +46,7 @@ namespace VpnClientSdk
         
         // Cancelation
         // ------
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _connectCancellationTokenSource;
 
         private IDisposable _connectionDisposable;
 
@@ -91,7 +91,7 @@ namespace VpnClientSdk
 
             try
             {
-                _networkConnection = FirewallManager.LoadConfiguration(LogManager.Configuration, _config);
+                _firewallManager = FirewallManager.LoadConfiguration(LogManager.Configuration, _config);
             }
             catch (Exception exception)
             {
@@ -153,11 +153,11 @@ namespace VpnClientSdk
         internal void SetCurrentUser(IUser value)
         {
             // Apply the firewall settings when a user signs in
-            if (value != null && _user == null && _networkConnection != null)
+            if (value != null && _user == null && _firewallManager != null)
             {
-                _networkConnection.SetHeaders();
-                _networkConnection.SetBlockLanTraffic(_allowOnlyVpnConnectivity);
-                _networkConnection.SetAllowLanTraffic(_allowLanTraffic);
+                _firewallManager.SetHeaders();
+                _firewallManager.SetBlockLanTraffic(_allowOnlyVpnConnectivity);
+                _firewallManager.SetAllowLanTraffic(_allowLanTraffic);
             }
 
             // Send the updated user to the interface connected to the SDK 
@@ -197,7 +197,7 @@ namespace VpnClientSdk
                 _allowOnlyVpnConnectivity = value;
                 if (GetCurrentUser() != null)
                 {
-                    _networkConnection?.SetBlockLanTraffic(value);
+                    _firewallManager?.SetBlockLanTraffic(value);
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace VpnClientSdk
                 _allowLanTraffic = value;
                 if (GetCurrentUser() != null)
                 {
-                    _networkConnection?.SetAllowLanTraffic(value);
+                    _firewallManager?.SetAllowLanTraffic(value);
                 }
             }
         }
@@ -267,7 +267,7 @@ namespace VpnClientSdk
                     _connectionDisposable?.Dispose();
                     _connectionDisposable = null;
                 }
-                _networkConnection?.SignOut();
+                _firewallManager?.SignOut();
 
                 logger.Info(StringTable.Get(1252));
                 observer.OnCompleted();
@@ -295,14 +295,14 @@ namespace VpnClientSdk
                 return Observable.Throw<ConnectionStatus>(new VpnSDKConnectionException("A connection is already in progress"));
             }
             _isConnecting = true;
-            _cancellationToken = new CancellationTokenSource();
+            _connectCancellationTokenSource = new CancellationTokenSource();
             // Send the positionInfo
             //---------------
-            _networkConnection?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Connecting, serverToConnect);
+            _firewallManager?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Connecting, serverToConnect);
 
             return Observable.Create<ConnectionStatus>(observer =>
             {
-                var connectionStatusStream = _vpnConnectionService.Connect(serverToConnect, _cancellationToken, GetCurrentUser())
+                var connectionStatusStream = _vpnConnectionService.Connect(serverToConnect, _connectCancellationTokenSource, GetCurrentUser())
                     .DistinctUntilChanged()
                     .Replay();
                 SetConnectionStatusStream(connectionStatusStream);
@@ -311,15 +311,15 @@ namespace VpnClientSdk
                     .Finally(() =>
                     {
                         _isConnecting = false;
-                        _cancellationToken.Dispose();
-                        _cancellationToken = null;
+                        _connectCancellationTokenSource.Dispose();
+                        _connectCancellationTokenSource = null;
                     })
                     .Subscribe(async status =>
                         {
                             observer.OnNext(status);
                             // Send the positionInfo
                             //---------------
-                            _networkConnection?.SetConnectionStatus(status, serverToConnect);
+                            _firewallManager?.SetConnectionStatus(status, serverToConnect);
                             //---------------
                             if (status == VpnSDK.Public.Enums.ConnectionStatus.Connected)
                             {
@@ -330,7 +330,7 @@ namespace VpnClientSdk
                         {
                             _connectionDisposable?.Dispose();
                             _connectionDisposable = null;
-                            _networkConnection?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Failed, serverToConnect);
+                            _firewallManager?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Failed, serverToConnect);
 
                             if (exception is VpnSDKBaseException)
                             {
@@ -361,9 +361,9 @@ namespace VpnClientSdk
 
         public void CancelConnectionProcess()
         {
-            if (_cancellationToken != null && !_cancellationToken.IsCancellationRequested)
+            if (_connectCancellationTokenSource != null && !_connectCancellationTokenSource.IsCancellationRequested)
             {
-                _cancellationToken.Cancel();
+                _connectCancellationTokenSource.Cancel();
             }
         }
 
@@ -381,7 +381,7 @@ namespace VpnClientSdk
                 _connectionDisposable?.Dispose();
                 _connectionDisposable = null;
 
-                _networkConnection?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Disconnected, null);
+                _firewallManager?.SetConnectionStatus(VpnSDK.Public.Enums.ConnectionStatus.Disconnected, null);
                 observer.OnNext(VpnSDK.Public.Enums.ConnectionStatus.Disconnected);
                 observer.OnCompleted();
                 await RefreshUserLocation();
@@ -454,7 +454,7 @@ namespace VpnClientSdk
                 }
             
                 return Observable.Interval(TimeSpan.FromMinutes(20)).StartWith(0L)
-                    .Subscribe(async pips =>
+                    .Subscribe(async tick =>
                         {
                             try
                             {
