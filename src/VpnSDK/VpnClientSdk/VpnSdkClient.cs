@@ -412,8 +412,7 @@ namespace VpnClientSdk
             var entityIpGeoEntity = await _webVpnService.GetPublicIP(_cancellationTokenSource.Token);
             if (entityIpGeoEntity != null)
             {
-                var ip = IPAddress.None;
-                IPAddress.TryParse(entityIpGeoEntity.ip, out ip);
+                IPAddress.TryParse(entityIpGeoEntity.ip, out var ip);
                 if (location != null)
                 {
                     OnPositionChanged(new PositionInfoEventArgs
