@@ -67,7 +67,7 @@ internal class VpnConnectionService
 
         if (openVpnConfiguration != null)
         {
-            var str = Environment.OSVersion.Version.ToString().StartsWith("10")
+            var windowsVersionFolder = Environment.OSVersion.Version.ToString().StartsWith("10")
                 ? "10"
                 : "6.1";
             try
@@ -76,7 +76,7 @@ internal class VpnConnectionService
                     Path.Combine(
                         AppDomain.CurrentDomain.BaseDirectory,
                         openVpnConfiguration.OpenVpnDirectory,
-                        str,
+                        windowsVersionFolder,
                         Environment.Is64BitOperatingSystem ? "x64" : "x86"),
                     "tapinstall.exe",
                     "OemVista.inf",
@@ -106,26 +106,26 @@ internal class VpnConnectionService
                 Progress<VpnConnectionStatus> progress;
                 if (server.ConnectionType == ConnectionType.OpenVPN)
                 {
-                    var ovpncb = new OpenVpnConfigurationBuilder();
-                    ovpncb.SetServer(server);
+                    var openVpnConfigurationBuilder = new OpenVpnConfigurationBuilder();
+                    openVpnConfigurationBuilder.SetServer(server);
 
                     if (!string.IsNullOrEmpty(server.PresharedKey))
                     {
-                        ovpncb.SetScrambleMode(OpenVpnScrambleMode.Obfuscate);
+                        openVpnConfigurationBuilder.SetScrambleMode(OpenVpnScrambleMode.Obfuscate);
                     }
 
-                    ovpncb.SetCredentials(new VpnUser
+                    openVpnConfigurationBuilder.SetCredentials(new VpnUser
                     {
                         Username = user.VpnUsername, Password = user.VpnPassword
                     });
-                    ovpncb.SetOpenVpnDirectory(openVpnConfiguration.OpenVpnDirectory)
+                    openVpnConfigurationBuilder.SetOpenVpnDirectory(openVpnConfiguration.OpenVpnDirectory)
                         .SetOpenVpnFileName(openVpnConfiguration.OpenVpnExecutableFileName)
                         .SetCompLzo(OpenVpnCompLzoType.No)
                         .SetConfigurationDirectory(openVpnConfiguration.OpenVpnConfigDirectory)
                         .SetConfigurationFileName(openVpnConfiguration.OpenVpnConfigFileName)
                         .SetCertificateFileName(openVpnConfiguration.OpenVpnCertificateFileName);
 
-                    vpnConnection = new OpenVpnConnection(ovpncb.GetResult());
+                    vpnConnection = new OpenVpnConnection(openVpnConfigurationBuilder.GetResult());
                 }
                 else
                 {
@@ -273,8 +273,8 @@ internal class VpnConnectionService
                 tapManager.Uninstall();
                 await Task.Delay(3000);
                 logger.Info("Installing Tap");
-                var bflag = tapManager.Install();
-                if (bflag)
+                var installed = tapManager.Install();
+                if (installed)
                 {
                     logger.Info("Driver Installed successfuly");
                 }
@@ -283,7 +283,7 @@ internal class VpnConnectionService
                     logger.Warn("Driver installation failed!");
                 }
 
-                observer.OnNext(bflag);
+                observer.OnNext(installed);
                 observer.OnCompleted();
             }
             else
